@@ -78,7 +78,7 @@ namespace MascotErrorTolerantSearchMsmsReader
         /// An accession such as "2::P12345" yields index "2" and accession "P12345"; without the
         /// "::" prefix the whole value is the accession.
         /// </summary>
-        private static readonly Regex accessionParser = new Regex(@"(?:(?<index>[0-9])+::)?(?<accession>.*)");
+        private static readonly Regex accessionParser = new Regex(@"(?:(?<index>[0-9]+)::)?(?<accession>.*)");
 
         public MascotSearchResultsReader(Stream stream)
             : base(stream)
