@@ -31,56 +31,58 @@ namespace MascotErrorTolerantSearchMsmsReader
             // titles.
             while (chooseFiles)
             {
-                var d = new OpenFileDialog
+                using (var d = new OpenFileDialog
                 {
                     Filter = Resources.ImportFilesDialogFilter,
                     Multiselect = true,
                     SupportMultiDottedExtensions = true,
                     Title = Resources.ImportFilesDialogTitle
-                };
-
-                if (d.ShowDialog() != DialogResult.OK)
+                })
                 {
-                    return null;
-                }
-
-                var filesWithMissingQueryTitle = new List<string>();
-                // Results accumulate across iterations only when the user continues; choosing
-                // other files clears them.
-                results.AddRange(Import(d.FileNames, filesWithMissingQueryTitle));
-
-                if (!filesWithMissingQueryTitle.Any())
-                {
-                    chooseFiles = false;
-                    continue;
-                }
-
-                IReportLackOfQueryTitleInResults reporter;
-                // Counted against all selected files: when none has titles the user sees the
-                // stronger report, otherwise the list of affected files.
-                if (filesWithMissingQueryTitle.Count == d.FileNames.Count())
-                {
-                    reporter = new ReportNoQueryTitlesForm();
-                }
-                else
-                {
-                    reporter = new ReportSomeMissingQueryTitlesForm(filesWithMissingQueryTitle);
-                }
-
-                var result = reporter.ReportLackOfQueryTitles();
-
-                switch (result)
-                {
-                    case ContinuationAction.ContinueAnyway:
-                        chooseFiles = false;
-                        break;
-                    case ContinuationAction.ChooseOtherFiles:
-                        results.Clear();
-                        break;
-                    case ContinuationAction.Cancel:
+                    if (d.ShowDialog() != DialogResult.OK)
+                    {
                         return null;
-                    default:
-                        throw new ArgumentOutOfRangeException();
+                    }
+
+                    var filesWithMissingQueryTitle = new List<string>();
+                    // Results accumulate across iterations only when the user continues; choosing
+                    // other files clears them.
+                    results.AddRange(Import(d.FileNames, filesWithMissingQueryTitle));
+
+                    if (!filesWithMissingQueryTitle.Any())
+                    {
+                        chooseFiles = false;
+                        continue;
+                    }
+
+                    IReportLackOfQueryTitleInResults reporter;
+                    // Counted against all selected files: when none has titles the user sees the
+                    // stronger report, otherwise the list of affected files.
+                    if (filesWithMissingQueryTitle.Count == d.FileNames.Count())
+                    {
+                        reporter = new ReportNoQueryTitlesForm();
+                    }
+                    else
+                    {
+                        reporter = new ReportSomeMissingQueryTitlesForm(filesWithMissingQueryTitle);
+                    }
+
+                    var result = reporter.ReportLackOfQueryTitles();
+                    (reporter as IDisposable)?.Dispose();
+
+                    switch (result)
+                    {
+                        case ContinuationAction.ContinueAnyway:
+                            chooseFiles = false;
+                            break;
+                        case ContinuationAction.ChooseOtherFiles:
+                            results.Clear();
+                            break;
+                        case ContinuationAction.Cancel:
+                            return null;
+                        default:
+                            throw new ArgumentOutOfRangeException();
+                    }
                 }
             }
 
