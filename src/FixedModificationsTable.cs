@@ -38,7 +38,7 @@ namespace MascotErrorTolerantSearchMsmsReader
                     throw new InvalidOperationException(Resources.ErrorReadingModifications);
                 }
 
-                var proteinNTerm = match.Groups[1];
+                var proteinTerm = match.Groups[1];
                 var nCTerm = match.Groups[2];
                 var aa = match.Groups[3];
                 // The pattern also matches "()" with neither group present, so that case is
@@ -48,25 +48,25 @@ namespace MascotErrorTolerantSearchMsmsReader
                     throw new InvalidOperationException(Resources.ErrorReadingModifications);
                 }
 
-                var aaList = new List<FixedModificationTarget>();
+                var targets = new List<FixedModificationTarget>();
                 if (nCTerm.Success)
                 {
                     var isNTerm = nCTerm.Value.ToCharArray()[0] == 'N';
-                    var fmTarget = proteinNTerm.Success
+                    var fmTarget = proteinTerm.Success
                                        ? (isNTerm ? FixedModificationTarget.ProteinNTerm :
                                                       FixedModificationTarget.ProteinCTerm)
                                        : (isNTerm ? FixedModificationTarget.NTerm :
                                                       FixedModificationTarget.CTerm);
-                    aaList.Add(fmTarget);
+                    targets.Add(fmTarget);
                 }
                 if (aa.Success)
                 {
                     // Each letter becomes its own target, so "(ST)" files the description under
                     // both S and T.
-                    aaList.AddRange(aa.Value.ToCharArray().Select(FixedModificationTarget.ForAminoAcid));
+                    targets.AddRange(aa.Value.ToCharArray().Select(FixedModificationTarget.ForAminoAcid));
                 }
 
-                foreach (var fmTarget in aaList)
+                foreach (var fmTarget in targets)
                 {
                     ICollection<string> modList;
                     if (!table.TryGetValue(fmTarget, out modList))
