@@ -205,11 +205,11 @@ namespace MascotErrorTolerantSearchMsmsReader
 
         private void ReadModifications(IDictionary<char, IPeptideModificationDefinition> modificationTable)
         {
-            using (var modificationsNode = xml.ReadSubtree())
+            using (var modificationsXml = xml.ReadSubtree())
             {
-                while (modificationsNode.Reader.ReadToFollowing(modificationNode))
+                while (modificationsXml.Reader.ReadToFollowing(modificationNode))
                 {
-                    ReadModification(modificationsNode, modificationTable);
+                    ReadModification(modificationsXml, modificationTable);
                 }
             } 
         }
@@ -223,7 +223,7 @@ namespace MascotErrorTolerantSearchMsmsReader
             // Read before ReadSubtree, while the reader is still positioned on the modification
             // element.
             string identifier = node.Reader.GetAttribute(identifierAttribute);
-            using (var modificationNode = node.ReadSubtree())
+            using (var modificationXml = node.ReadSubtree())
             {
                 string modificationText = null;
                 // "." stands as the residue list when the name carries no residue group.
@@ -234,11 +234,11 @@ namespace MascotErrorTolerantSearchMsmsReader
                 string unimodAccession = null;
                 string unimodName = null;
 
-                while (modificationNode.ReadToNextStartElement())
+                while (modificationXml.ReadToNextStartElement())
                 {
-                    if (modificationNode.LocalNameObject == modificationName)
+                    if (modificationXml.LocalNameObject == modificationName)
                     {
-                        modificationText = modificationNode.Reader.ReadString();
+                        modificationText = modificationXml.Reader.ReadString();
                         var match = modificationNameParser.Match(modificationText);
                         if (!match.Success)
                         {
@@ -253,7 +253,7 @@ namespace MascotErrorTolerantSearchMsmsReader
                         var terminalMatch = match.Groups["terminus"];
                         if (residueMatch.Success)
                         {
-                            residues = match.Groups["residue"].Value;
+                            residues = residueMatch.Value;
                         }
 
                         if (terminalMatch.Success && specificities.ContainsKey(terminalMatch.Value))
@@ -261,22 +261,22 @@ namespace MascotErrorTolerantSearchMsmsReader
                             specificity = (int)specificities[terminalMatch.Value];
                         }
 
-                        var value = match.Groups["name"].Value;
-                        if (modificationAccessions.ContainsKey(value))
+                        var name = match.Groups["name"].Value;
+                        if (modificationAccessions.ContainsKey(name))
                         {
-                            unimodAccession = modificationAccessions[value].ToAccessionString("UNIMOD:0");
-                            unimodName = value;
+                            unimodAccession = modificationAccessions[name].ToAccessionString("UNIMOD:0");
+                            unimodName = name;
                         }
                     }
 
-                    if (modificationNode.LocalNameObject == modificationDelta)
+                    if (modificationXml.LocalNameObject == modificationDelta)
                     {
-                        mass = modificationNode.Reader.ReadElementContentAsDouble();
+                        mass = modificationXml.Reader.ReadElementContentAsDouble();
                     }
 
-                    if (modificationNode.LocalNameObject == modificationNeutralLoss)
+                    if (modificationXml.LocalNameObject == modificationNeutralLoss)
                     {
-                        neutralLossList.Add(modificationNode.Reader.ReadElementContentAsDouble());
+                        neutralLossList.Add(modificationXml.Reader.ReadElementContentAsDouble());
                     }
                 }
 
@@ -379,7 +379,7 @@ namespace MascotErrorTolerantSearchMsmsReader
             // pep_var_mod must be read before pep_var_mod_pos, since the position string's 'X'
             // refers to the last entry captured here.
             var lastVariableModification = string.Empty;
-            var probability = -1.0;
+            var score = -1.0;
             var mass = -1.0;
             var start = 0;
             var end = 0;
@@ -395,7 +395,7 @@ namespace MascotErrorTolerantSearchMsmsReader
                     }
                     else if (ln == peptideScoreName)
                     {
-                        probability = peptideNodeXml.Reader.ReadElementContentAsDouble();
+                        score = peptideNodeXml.Reader.ReadElementContentAsDouble();
                     }
                     else if (ln == peptideVariableModificationsName)
                     {
@@ -450,7 +450,7 @@ namespace MascotErrorTolerantSearchMsmsReader
                                 Start = start,
                                 End = end
                             };
-            return new TitledPeptideSearchHit(protein, peptide, queryTitle, probability, match);
+            return new TitledPeptideSearchHit(protein, peptide, queryTitle, score, match);
         }
 
         /// <summary>
