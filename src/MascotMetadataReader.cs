@@ -63,34 +63,34 @@ namespace MascotErrorTolerantSearchMsmsReader
                 { "Average", PsiMs.Average }
             };
 
-        public MascotMetadataReader(XmlNameTable nt)
+        public MascotMetadataReader(XmlNameTable nameTable)
         {
-            this.headerUserName = nt.Add("USERNAME");
-            this.headerEmailName = nt.Add("USEREMAIL");
-            this.headerUriName = nt.Add("URI");
-            this.headerMascotVersionName = nt.Add("MascotVer");
-            this.headerDbName = nt.Add("DB");
-            this.headerFastaVerName = nt.Add("FastaVer");
-            this.searchTaxonomyName = nt.Add("TAXONOMY");
-            this.searchCleavageEnzymeName = nt.Add("CLE");
-            this.searchMissedCleavagesName = nt.Add("PFA");
-            this.searchToleranceValueName = nt.Add("TOL");
-            this.searchToleranceUnitName = nt.Add("TOLU");
-            this.searchFragmentToleranceValueName = nt.Add("ITOL");
-            this.searchFragmentToleranceUnitName = nt.Add("ITOLU");
-            this.searchPeptideIsotopeErrorName = nt.Add("PEP_ISOTOPE_ERROR");
-            this.searchInstrumentName = nt.Add("INSTRUMENT");
-            this.searchMassTypeName = nt.Add("MASS");
-            this.userParameterName = nt.Add("user_parameter");
-            this.formatSignificanceThresholdName = nt.Add("sigthreshold");
-            this.formatMaxProteinHitsName = nt.Add("REPORT");
-            this.formatMudpitName = nt.Add("mudpit");
-            this.formatIonScoreThresholdName = nt.Add("ignoreionsscorebelow");
-            this.formatShowSamesetsName = nt.Add("show_same_sets");
-            this.formatShowSubsetsName = nt.Add("showsubsets");
-            this.formatRequireBoldRedName = nt.Add("requireboldred");
-            this.formatUseHomologyName = nt.Add("use_homology");
-            this.formatGroupProteinFamiliesName = nt.Add("group_family");
+            this.headerUserName = nameTable.Add("USERNAME");
+            this.headerEmailName = nameTable.Add("USEREMAIL");
+            this.headerUriName = nameTable.Add("URI");
+            this.headerMascotVersionName = nameTable.Add("MascotVer");
+            this.headerDbName = nameTable.Add("DB");
+            this.headerFastaVerName = nameTable.Add("FastaVer");
+            this.searchTaxonomyName = nameTable.Add("TAXONOMY");
+            this.searchCleavageEnzymeName = nameTable.Add("CLE");
+            this.searchMissedCleavagesName = nameTable.Add("PFA");
+            this.searchToleranceValueName = nameTable.Add("TOL");
+            this.searchToleranceUnitName = nameTable.Add("TOLU");
+            this.searchFragmentToleranceValueName = nameTable.Add("ITOL");
+            this.searchFragmentToleranceUnitName = nameTable.Add("ITOLU");
+            this.searchPeptideIsotopeErrorName = nameTable.Add("PEP_ISOTOPE_ERROR");
+            this.searchInstrumentName = nameTable.Add("INSTRUMENT");
+            this.searchMassTypeName = nameTable.Add("MASS");
+            this.userParameterName = nameTable.Add("user_parameter");
+            this.formatSignificanceThresholdName = nameTable.Add("sigthreshold");
+            this.formatMaxProteinHitsName = nameTable.Add("REPORT");
+            this.formatMudpitName = nameTable.Add("mudpit");
+            this.formatIonScoreThresholdName = nameTable.Add("ignoreionsscorebelow");
+            this.formatShowSamesetsName = nameTable.Add("show_same_sets");
+            this.formatShowSubsetsName = nameTable.Add("showsubsets");
+            this.formatRequireBoldRedName = nameTable.Add("requireboldred");
+            this.formatUseHomologyName = nameTable.Add("use_homology");
+            this.formatGroupProteinFamiliesName = nameTable.Add("group_family");
         }
 
         /// <summary>

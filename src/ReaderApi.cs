@@ -31,7 +31,7 @@ namespace MascotErrorTolerantSearchMsmsReader
             // titles.
             while (chooseFiles)
             {
-                using (var d = new OpenFileDialog
+                using (var dialog = new OpenFileDialog
                 {
                     Filter = Resources.ImportFilesDialogFilter,
                     Multiselect = true,
@@ -39,7 +39,7 @@ namespace MascotErrorTolerantSearchMsmsReader
                     Title = Resources.ImportFilesDialogTitle
                 })
                 {
-                    if (d.ShowDialog() != DialogResult.OK)
+                    if (dialog.ShowDialog() != DialogResult.OK)
                     {
                         return null;
                     }
@@ -47,7 +47,7 @@ namespace MascotErrorTolerantSearchMsmsReader
                     var filesWithMissingQueryTitle = new List<string>();
                     // Results accumulate across iterations only when the user continues; choosing
                     // other files clears them.
-                    results.AddRange(Import(d.FileNames, filesWithMissingQueryTitle));
+                    results.AddRange(Import(dialog.FileNames, filesWithMissingQueryTitle));
 
                     if (!filesWithMissingQueryTitle.Any())
                     {
@@ -58,7 +58,7 @@ namespace MascotErrorTolerantSearchMsmsReader
                     IReportLackOfQueryTitleInResults reporter;
                     // Counted against all selected files: when none has titles the user sees the
                     // stronger report, otherwise the list of affected files.
-                    if (filesWithMissingQueryTitle.Count == d.FileNames.Count())
+                    if (filesWithMissingQueryTitle.Count == dialog.FileNames.Count())
                     {
                         reporter = new ReportNoQueryTitlesForm();
                     }
@@ -87,7 +87,7 @@ namespace MascotErrorTolerantSearchMsmsReader
             }
 
             // Lazy: conversion to export format happens when the host enumerates the sequence.
-            return results.SelectMany(hit => hit.ToExportFormat());
+            return results.SelectMany(result => result.ToExportFormat());
         }
 
         [Export("Nonlinear.Rothbury.Lcms.ProteinIdImportMethod2")]
